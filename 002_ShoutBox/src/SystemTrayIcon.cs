@@ -289,11 +289,11 @@ namespace ShoutBox
         }
 
         /// <summary>
-        /// Any state other than Processing or Waiting falls back to the idle icon.
+        /// Any state other than Active or Waiting falls back to the idle icon.
         /// </summary>
         private void ShowListenerState(ListenerState listenerState)
         {
-            if (listenerState == ListenerState.Processing)
+            if (listenerState == ListenerState.Active)
             {
                 notifyIcon.Icon = ShoutBox.Resources.Icons.ShoutBoxActive;
             }

@@ -115,12 +115,12 @@ namespace ShoutBox.Core
             this.sessionMembers = new ObservableCollection<ISessionMember>();
 
             // Initialize audio stuff.
-            this.aLawAudioTranscoder = new Transcoder(RealTimeDataFormat.PCM_8khz_16bits_aLaw, RealTimeDataFormat.PCM_16khz_16bits);
-            // Incoming audio in either companding format is expanded to 16 kHz 16-bit PCM before
+            this.aLawAudioTranscoder = new Transcoder(RealTimeDataFormat.Audio_Pcm_ALaw, RealTimeDataFormat.Audio_8kHz_16Bit_Mono);
+            // Incoming audio in either companding format is expanded to 8 kHz 16-bit PCM before
             // mixing. Outgoing audio is always sent as muLaw.
-            this.muLawAudioTranscoder = new Transcoder(RealTimeDataFormat.PCM_8khz_16bits_muLaw, RealTimeDataFormat.PCM_16khz_16bits);
+            this.muLawAudioTranscoder = new Transcoder(RealTimeDataFormat.Audio_Pcm_MuLaw, RealTimeDataFormat.Audio_8kHz_16Bit_Mono);
             // StreamShout accepts only buffers whose format equals this transcoder's FromFormat.
-            this.sendTranscoder = new Transcoder(RealTimeDataFormat.PCM_16khz_16bits, RealTimeDataFormat.PCM_8khz_16bits_muLaw);
+            this.sendTranscoder = new Transcoder(RealTimeDataFormat.Audio_8kHz_16Bit_Mono, RealTimeDataFormat.Audio_Pcm_MuLaw);
 
             // Initialize ShoutBox stuff.
             this.shoutBoxControlMessageFactory = new ShoutBoxControlMessageFactory();
@@ -384,7 +384,7 @@ namespace ShoutBox.Core
                         try
                         {
                             // This format must match the send transcoder's target format.
-                            this.rtpEndSystem.SendRealTimeData(data, RealTimeDataFormat.PCM_8khz_16bits_muLaw, rtpSessionMember);
+                            this.rtpEndSystem.SendRealTimeData(data, RealTimeDataFormat.Audio_Pcm_MuLaw, rtpSessionMember);
                         }
                         catch (Exception e)
                         {
@@ -497,7 +497,7 @@ namespace ShoutBox.Core
                         // rtpEndSystem_RealTimeDataReceived plays nothing when the transcoded
                         // buffer is empty.
                         byte[] data = new byte[0];
-                        this.rtpEndSystem.SendRealTimeData(data, RealTimeDataFormat.PCM_8khz_16bits_muLaw, rtpSessionMember);
+                        this.rtpEndSystem.SendRealTimeData(data, RealTimeDataFormat.Audio_Pcm_MuLaw, rtpSessionMember);
                     }
                 }
             }
@@ -525,11 +525,11 @@ namespace ShoutBox.Core
 
             // Formats other than muLaw and aLaw leave the buffer null and are dropped.
             byte[] buffer = null;
-            if (e.RealTimeDataFormat == RealTimeDataFormat.PCM_8khz_16bits_muLaw)
+            if (e.RealTimeDataFormat == RealTimeDataFormat.Audio_Pcm_MuLaw)
             {
                 buffer = this.muLawAudioTranscoder.Transcode(e.Buffer);
             }
-            else if (e.RealTimeDataFormat == RealTimeDataFormat.PCM_8khz_16bits_aLaw)
+            else if (e.RealTimeDataFormat == RealTimeDataFormat.Audio_Pcm_ALaw)
             {
                 buffer = this.aLawAudioTranscoder.Transcode(e.Buffer);
             }
