@@ -90,21 +90,21 @@ namespace NProtocol.Rtp
             // Parse the header
             this.header.Decode(bytes, startIndex);
 
-            // Prepare packet container
-            this.payload = new byte[(bytes.Length - startIndex - header.Length)];
-
-            Buffer.BlockCopy(bytes, (startIndex + header.Length), this.payload, 0, this.payload.Length);
-
 			// Decode number for padding octets if padding bit is set
 			if (this.header.Padding)
 			{
 				// Get last byte of packet
-				paddingOctets = bytes[bytes.Length - startIndex - 1];
+				paddingOctets = bytes[bytes.Length - 1];
 			}
 			else
 			{
 				paddingOctets = 0;
 			}
+
+            // Prepare packet container; the padding octets are not part of the payload
+            this.payload = new byte[(bytes.Length - startIndex - header.Length - paddingOctets)];
+
+            Buffer.BlockCopy(bytes, (startIndex + header.Length), this.payload, 0, this.payload.Length);
 
 			// Return RTP packet size including any padding
 			return bytes.Length - startIndex;

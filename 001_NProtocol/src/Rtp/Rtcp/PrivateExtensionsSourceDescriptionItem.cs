@@ -43,8 +43,8 @@ namespace NProtocol.Rtp.Rtcp
             text = encoding.GetString(bytes, offset + 3 + bytes[offset + 2], bytes[offset + 1] - bytes[offset + 2] - 1);
             prefixText = encoding.GetString(bytes, offset + 3, bytes[offset + 2]);
 
-            // Move offset past the item
-            offset += bytes[offset + 1] + 1;
+            // Move offset past the item: its type and length bytes, then length bytes more
+            offset += bytes[offset + 1] + 2;
         }
 
         public override byte[] Encode()
