@@ -3,7 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using NProtocol.Http;
 using NProtocol.Http.Response;
 using NProtocol.UPnP.Ssdp;
@@ -20,7 +20,7 @@ namespace ShoutBox.Tests
             using (UdpClient responder = new UdpClient(1900))
             {
                 responder.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"));
-                Task answer = Task.Run(() =>
+                Thread answer = new Thread(() =>
                 {
                     IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
                     byte[] bytes = responder.Receive(ref sender);
@@ -28,10 +28,11 @@ namespace ShoutBox.Tests
                     byte[] response = new MSearchResponseDatagram(request.SearchTarget, "http://127.0.0.1:8080/device.xml").Encode();
                     responder.Send(response, response.Length, sender);
                 });
+                answer.Start();
 
                 IList<MSearchResponseDatagram> responses = new SsdpClient().Discover("urn:schemas-upnp-org:device:MediaRenderer:1", 0);
 
-                Assert.True(answer.Wait(1000));
+                Assert.True(answer.Join(1000));
                 Assert.Equal("urn:schemas-upnp-org:device:MediaRenderer:1", request.SearchTarget);
                 Assert.Equal(0, request.ResponseDelay);
                 MSearchResponseDatagram found = Assert.Single(responses);

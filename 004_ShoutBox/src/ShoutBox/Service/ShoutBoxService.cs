@@ -15,6 +15,9 @@ using NProtocol.ShoutBoxDiscoveryProtocol;
 using ShoutBox.Core;
 using System.Management;
 
+// log4net reads its configuration from the service's own config file.
+[assembly: log4net.Config.XmlConfigurator(Watch = false)]
+
 namespace ShoutBox.Service
 {
 	/// <summary>

@@ -119,7 +119,21 @@ namespace ShoutBox.Service
 
 		public void SetVolumeLevel(Double volume)
 		{
-			log.Debug("SetVolumeLevel");
+			log.Debug("SetVolumeLevel - volume: " + volume);
+			// The level holds until RestoreVolumeLevel puts the saved one back at the end of the
+			// shout.
+			try
+			{
+				MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
+				MMDevice speaker = deviceEnumerator.GetDefaultAudioEndpoint(
+					DataFlow.Render,
+					Role.Multimedia);
+				speaker.AudioEndpointVolume.MasterVolumeLevelScalar = (Single)volume;
+			}
+			catch (NotSupportedException e)
+			{
+				log.Error(e.Message, e);
+			}
 		}
 
 		#region IDisposable Members
