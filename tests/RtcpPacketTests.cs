@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using NProtocol.Rtp;
 using NProtocol.Rtp.Rtcp;
 using NProtocol.Transport;
@@ -39,7 +40,7 @@ namespace ShoutBox.Tests
             chunk.SsrcCsrc = 22;
             chunk.SdesItems.Add(new SourceDescriptionItem(SdesItemType.CName, "box@host"));
             chunk.SdesItems.Add(new SourceDescriptionItem(SdesItemType.Name, "Kitchen"));
-            chunk.SdesItems.Add(new PrivateExtensionsSourceDescriptionItem("value", "prefix"));
+            chunk.SdesItems.Add(new PrivateExtensionsSourceDescriptionItem("value", "präfix"));
             sourceDescription.ChunkList.Add(chunk);
 
             ByeRtcpPacket bye = new ByeRtcpPacket();
@@ -54,9 +55,12 @@ namespace ShoutBox.Tests
             BlockingCollection<IDatagram> received = new BlockingCollection<IDatagram>();
             using (RtcpDatagramProvider receiver = new RtcpDatagramProvider(RECEIVER_PORT))
             using (RtcpDatagramProvider sender = new RtcpDatagramProvider(0))
+            using (UdpClient raw = new UdpClient())
             {
                 receiver.DatagramReceived += (s, e) => received.Add(e.Datagram);
                 IPEndPoint target = new IPEndPoint(IPAddress.Loopback, RECEIVER_PORT);
+                // A datagram too short to type must not stop the receiver.
+                raw.Send(new byte[] { 0x80 }, 1, target);
                 foreach (RtcpPacket packet in new RtcpPacket[] { senderReport, receiverReport, sourceDescription, bye, application })
                 {
                     sender.Send(packet, target);
@@ -83,7 +87,7 @@ namespace ShoutBox.Tests
                 Assert.Equal(SdesItemType.Name, c.SdesItems[1].ItemType);
                 Assert.Equal("Kitchen", c.SdesItems[1].Text);
                 PrivateExtensionsSourceDescriptionItem priv = Assert.IsType<PrivateExtensionsSourceDescriptionItem>(c.SdesItems[2]);
-                Assert.Equal("prefix", priv.PrefixText);
+                Assert.Equal("präfix", priv.PrefixText);
                 Assert.Equal("value", priv.Text);
 
                 ByeRtcpPacket b = Assert.IsType<ByeRtcpPacket>(Take(received));
@@ -104,6 +108,39 @@ namespace ShoutBox.Tests
             Assert.Throws<RtpException>(() => new ApplicationDefinedRtcpPacket(new byte[] { 0x80, 204, 0, 1, 0, 0, 0, 1 }, null));
             Assert.Throws<RtpException>(() => new ByeRtcpPacket(new byte[] { 0x82, 203, 0, 2, 0, 0, 0, 1 }, null));
             Assert.Throws<RtpException>(() => new SenderReportRtcpPacket(new byte[] { 0x80, 200, 0, 1, 0, 0, 0, 1 }, null));
+        }
+
+        [Fact]
+        public void Decode_ReadsAPacketAtANonzeroStartIndexAsInACompoundPacket()
+        {
+            SenderReportRtcpPacket senderReport = new SenderReportRtcpPacket();
+            ReportBlock block = new ReportBlock();
+            block.Ssrc = 15;
+            block.FractionLost = 1;
+            senderReport.ReportBlocks.Add(block);
+            byte[] report = senderReport.Encode();
+            ApplicationDefinedRtcpPacket application = new ApplicationDefinedRtcpPacket();
+            application.Name = "SBox";
+            application.Data = new byte[] { 1, 2, 3, 4 };
+            byte[] app = application.Encode();
+
+            SenderReportRtcpPacket sr = new SenderReportRtcpPacket(report, null);
+            Assert.Equal(4 + report.Length, sr.Decode(Prefixed(report), 4));
+            ReportBlock rb = Assert.Single(sr.ReportBlocks);
+            Assert.Equal(15u, rb.Ssrc);
+            Assert.Equal(255 / 256.0, rb.FractionLost);
+
+            ApplicationDefinedRtcpPacket decoded = new ApplicationDefinedRtcpPacket(app, null);
+            decoded.Decode(Prefixed(app), 4);
+            Assert.Equal("SBox", decoded.Name);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, decoded.Data);
+        }
+
+        private static byte[] Prefixed(byte[] packet)
+        {
+            byte[] bytes = new byte[4 + packet.Length];
+            Buffer.BlockCopy(packet, 0, bytes, 4, packet.Length);
+            return bytes;
         }
 
         private static IDatagram Take(BlockingCollection<IDatagram> received)

@@ -30,7 +30,11 @@ namespace ShoutBox.Tests
                 });
                 answer.Start();
 
-                IList<MSearchResponseDatagram> responses = new SsdpClient().Discover("urn:schemas-upnp-org:device:MediaRenderer:1", 0);
+                IList<MSearchResponseDatagram> responses;
+                using (SsdpClient client = new SsdpClient())
+                {
+                    responses = client.Discover("urn:schemas-upnp-org:device:MediaRenderer:1", 0);
+                }
 
                 Assert.True(answer.Join(1000));
                 Assert.Equal("urn:schemas-upnp-org:device:MediaRenderer:1", request.SearchTarget);
@@ -45,10 +49,10 @@ namespace ShoutBox.Tests
         [Fact]
         public void HttpResponse_DecodesTheStatusLineAndLowerCasesHeaderNames()
         {
-            HttpResponse response = new HttpResponse(Encoding.UTF8.GetBytes("HTTP/1.0 404 NotFound\r\nContent-Type: text/plain\r\nX-Empty:\r\n\r\n"));
+            HttpResponse response = new HttpResponse(Encoding.UTF8.GetBytes("HTTP/1.0 404 Not Found\r\nContent-Type: text/plain\r\nX-Empty:\r\n\r\n"));
 
             Assert.Equal(404, response.StatusCode);
-            Assert.Equal("NotFound", response.ReasonPhrase);
+            Assert.Equal("Not Found", response.ReasonPhrase);
             Assert.Equal(new[] { "content-type", "x-empty" }, response.Headers.Select(h => h.Name));
             Assert.Equal(new[] { "text/plain", "" }, response.Headers.Select(h => h.Content));
             Assert.Throws<HttpException>(() => new HttpResponse(Encoding.UTF8.GetBytes("HTTP/2.0 200 OK\r\n\r\n")));

@@ -111,7 +111,6 @@ namespace NProtocol.ShoutBoxDiscoveryProtocol
             catch (Exception e)
             {
                 log.Error(e.Message, e);
-                throw e;
             }
         }
         

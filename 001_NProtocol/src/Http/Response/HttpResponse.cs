@@ -36,17 +36,17 @@ namespace NProtocol.Http.Response
         public override int Decode(byte[] bytes, int startIndex)
         {
             UTF8Encoding utf8 = new UTF8Encoding();
-            // The whole array is decoded from index 0, so startIndex is ignored, and the returned
-            // count is always the full length.
-            string contents = utf8.GetString(bytes, 0, bytes.Length);
+            // The rest of the array from startIndex is decoded, and the end index is returned.
+            string contents = utf8.GetString(bytes, startIndex, bytes.Length - startIndex);
 
-            // With no CRLF, IndexOf returns -1 and Substring throws ArgumentOutOfRangeException
-            // instead of HttpException.
             int newLineIndex = contents.IndexOf("\r\n");
+            if (newLineIndex < 0)
+            {
+                throw new HttpException("Invalid status line: " + contents);
+            }
             string startLine = contents.Substring(0, newLineIndex);
-            // The reason phrase must be a single token without spaces; a phrase like "Not Found"
-            // fails this match.
-            Match statusLineMatch = Regex.Match(startLine, @"^HTTP/1\.[01]\s+(\d+)\s+(\S+)$");
+            // The reason phrase is the rest of the line and may hold spaces, as in "Not Found".
+            Match statusLineMatch = Regex.Match(startLine, @"^HTTP/1\.[01]\s+(\d+)\s+(.+)$");
             if (statusLineMatch.Success)
             {
                 statusCode = int.Parse(statusLineMatch.Groups[1].Value);
@@ -60,6 +60,7 @@ namespace NProtocol.Http.Response
             // Every line after the status line, including the empty lines at the end, is passed to
             // ParseHeaders.
             string[] headerLines = contents.Substring(newLineIndex + 2).Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            Headers.Clear();
             ParseHeaders(headerLines);
             return bytes.Length;
         }

@@ -64,21 +64,21 @@ namespace NProtocol.Rtp.Rtcp
 
         public override int Decode(byte[] bytes, int startIndex)
         {
-            if (bytes == null || startIndex < 0 || bytes.Length < 12 || bytes.Length - startIndex < 8)
+            if (bytes == null || startIndex < 0 || bytes.Length - startIndex < 12)
             {
                 throw new RtpException("Invalid length of application-defined packet received");
             }
             this.ssrcCsrc = ByteConverter.ToUInt32(bytes, startIndex + 4);
             UTF8Encoding encoder = new UTF8Encoding();
-            string name = encoder.GetString(bytes, 8, 4);
+            string name = encoder.GetString(bytes, startIndex + 8, 4);
             if (name.Length != 4)
             {
                 throw new RtpException("Invalid name in application-defined packet received");
             }
             this.name = name;
-            this.data = new byte[bytes.Length - 12];
+            this.data = new byte[bytes.Length - startIndex - 12];
             
-            Buffer.BlockCopy(bytes, 12, this.data, 0, bytes.Length - 12);
+            Buffer.BlockCopy(bytes, startIndex + 12, this.data, 0, bytes.Length - startIndex - 12);
 
             return bytes.Length;
         }

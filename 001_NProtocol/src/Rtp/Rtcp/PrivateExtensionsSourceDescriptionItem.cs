@@ -54,7 +54,7 @@ namespace NProtocol.Rtp.Rtcp
 
             byte[] prefixBytes = encoding.GetBytes(this.prefixText);
 
-            if (stringByteArray.Length > byte.MaxValue)
+            if (stringByteArray.Length + prefixBytes.Length + 1 > byte.MaxValue)
             {
                 throw new RtpException("Source description item text exceeds maximum length");
             }
@@ -64,10 +64,10 @@ namespace NProtocol.Rtp.Rtcp
                 throw new RtpException("Prefix text exceeds maximum length");
             }
 
-            byte[] itemBytes = new byte[stringByteArray.Length + prefixText.Length + 3];
+            byte[] itemBytes = new byte[stringByteArray.Length + prefixBytes.Length + 3];
             itemBytes[0] = 0x8;
-            itemBytes[1] = (byte)(stringByteArray.Length + prefixText.Length + 1);
-            itemBytes[2] = (byte)prefixText.Length;
+            itemBytes[1] = (byte)(stringByteArray.Length + prefixBytes.Length + 1);
+            itemBytes[2] = (byte)prefixBytes.Length;
 
             Buffer.BlockCopy(prefixBytes, 0, itemBytes, 3, prefixBytes.Length);
             Buffer.BlockCopy(stringByteArray, 0, itemBytes, prefixBytes.Length + 3, stringByteArray.Length);

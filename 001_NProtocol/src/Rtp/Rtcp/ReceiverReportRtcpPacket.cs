@@ -53,14 +53,14 @@ namespace NProtocol.Rtp.Rtcp
 			}
 			this.ssrc = ByteConverter.ToUInt32(bytes, startIndex + 4);
 
-			int offset = 8;
+			int offset = startIndex + 8;
 			this.reportBlocks = new List<ReportBlock>();
 			for (int i = 0; i < Header.FiveBitField; i++) {
 				this.reportBlocks.Add(new ReportBlock(bytes, offset));
 				offset += 24;
 			}
 
-			// Returns an end index: two blocks give 56.
+			// Returns an end index: two blocks from start 0 give 56.
 			return offset;
 		}
 

@@ -118,11 +118,11 @@ namespace NProtocol.Rtp.Rtcp
 			byte[] bytes = new byte[24];
 			ByteConverter.WriteBytes(this.ssrc, bytes, 0);
 
-			// Values outside 0 to 1 throw; 0.25 encodes as 64.
+			// Values outside 0 to 1 throw; 0.25 encodes as 64, and 1 as 255, the largest count.
 			if (this.fractionLost < 0 || this.fractionLost > 1) {
 				throw new RtpException("Invalid FractionLost value");
 			}
-			bytes[4] = (byte)(this.fractionLost * 256);
+			bytes[4] = (byte)System.Math.Min(this.fractionLost * 256, 255);
 			// Only the low 24 bits are written, so higher bits are dropped and a negative count
 			// keeps its low 24 two's-complement bits.
 			bytes[5] = (byte)(this.packetsLost >> 16);

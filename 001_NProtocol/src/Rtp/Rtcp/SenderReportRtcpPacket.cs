@@ -60,7 +60,7 @@ namespace NProtocol.Rtp.Rtcp
 		#region Constructor(s)
 		public SenderReportRtcpPacket() {
 			Header.PacketType = RtcpPacketType.SenderReportPacket;
-			this.ntpTimestamp = DateTime.Now;
+			this.ntpTimestamp = DateTime.UtcNow;
 			this.rtpTimestamp = (uint)DateTime.Now.Ticks;
 			this.packetCount = 0;
 			this.octetCount = 0;
@@ -89,7 +89,7 @@ namespace NProtocol.Rtp.Rtcp
 			this.packetCount = ByteConverter.ToUInt32(bytes, startIndex + 20);
 			this.octetCount = ByteConverter.ToUInt32(bytes, startIndex + 24);
 
-			int offset = 28;
+			int offset = startIndex + 28;
 			this.reportBlocks = new List<ReportBlock>();
 			for (int i = 0; i < Header.FiveBitField; i++) {
 				this.reportBlocks.Add(new ReportBlock(bytes, offset));

@@ -147,9 +147,12 @@ namespace NProtocol.Rtp.Stack
             RtpSessionMember sessionMember = new RtpSessionMember(ipAddress, rtcpPort);
             sessionMember.PayloadEndPoint = new IPEndPoint(ipAddress, rtpPort);
             
-            if (!invitedSessionMembers.ContainsKey(ipAddress))
+            lock (sessionMembers)
             {
-                invitedSessionMembers.Add(ipAddress, sessionMember);
+                if (!invitedSessionMembers.ContainsKey(ipAddress))
+                {
+                    invitedSessionMembers.Add(ipAddress, sessionMember);
+                }
             }
 
             SendSourceDescriptionRtcpPacket(new IPEndPoint(ipAddress, rtcpPort));
@@ -209,11 +212,14 @@ namespace NProtocol.Rtp.Stack
         {
             log.Debug("Send " + data.Length + " bytes of realtime data to all session members.");
             
-            foreach (RtpSessionMember sessionMember in sessionMembers)
+            lock (sessionMembers)
             {
-                if (sessionMember.PayloadEndPoint != null)
+                foreach (RtpSessionMember sessionMember in sessionMembers)
                 {
-                    SendRealTimeData(data, realTimeDataFormat, sessionMember);
+                    if (sessionMember.PayloadEndPoint != null)
+                    {
+                        SendRealTimeData(data, realTimeDataFormat, sessionMember);
+                    }
                 }
             }
         }
@@ -227,19 +233,25 @@ namespace NProtocol.Rtp.Stack
         public void SendApplicationDefinedRtcpPacket(ApplicationDefinedRtcpPacket packet)
         {
             log.Debug("SendApplicationDefinedRtcpPacket to all targets.");
-            foreach (RtpSessionMember sessionMember in sessionMembers)
+            lock (sessionMembers)
             {
-                SendApplicationDefinedRtcpPacket(packet, sessionMember);
+                foreach (RtpSessionMember sessionMember in sessionMembers)
+                {
+                    SendApplicationDefinedRtcpPacket(packet, sessionMember);
+                }
             }
         }
 
         public RtpSessionMember GetSessionMemberFromSrcId(uint ssrcCsrc)
         {
-            foreach (RtpSessionMember sessionMember in sessionMembers)
+            lock (sessionMembers)
             {
-                if (sessionMember.Ssrc == ssrcCsrc)
+                foreach (RtpSessionMember sessionMember in sessionMembers)
                 {
-                    return sessionMember;
+                    if (sessionMember.Ssrc == ssrcCsrc)
+                    {
+                        return sessionMember;
+                    }
                 }
             }
             return null;

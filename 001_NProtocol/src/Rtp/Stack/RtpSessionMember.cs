@@ -164,13 +164,14 @@ namespace NProtocol.Rtp.Stack
         }
 
         /// <summary>
-        /// The delegate is read from the field twice, so a handler removed between the check and
-        /// the call can leave it null.
+        /// The delegate is read from the field once, so a handler removed on another thread
+        /// cannot leave it null between the check and the call.
         /// </summary>
         protected virtual void OnIsSenderChanged()
         {
-            if (isSenderChanged != null)
-                isSenderChanged(this, EventArgs.Empty);
+            EventHandler handler = isSenderChanged;
+            if (handler != null)
+                handler(this, EventArgs.Empty);
         }
     }
 }

@@ -95,7 +95,7 @@ namespace NProtocol.Transport.Udp
 							log.Warn("Unsupported datagram received from " + ipEndPoint.ToString());
 						}
 					}
-					catch (ProtocolException ex) {
+					catch (Exception ex) {
 						log.Error(ex.Message);
 					}
 				}

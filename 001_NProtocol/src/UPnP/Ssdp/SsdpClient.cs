@@ -5,7 +5,7 @@ using NProtocol.Transport.Udp;
 
 namespace NProtocol.UPnP.Ssdp
 {
-    public class SsdpClient
+    public class SsdpClient : System.IDisposable
     {
 		private const string SSDP_MULTICAST_GROUP = "239.255.255.250";
 		private const int SSDP_MULTICAST_PORT = 1900;
@@ -18,6 +18,7 @@ namespace NProtocol.UPnP.Ssdp
         {
             this.udpDatagramProvider = new UdpDatagramProvider(0, SSDP_MULTICAST_PORT, new SsdpDatagramFactory());
 			this.udpDatagramProvider.DatagramReceived += udpDatagramProvider_DatagramReceived;
+			this.mSearchResponseDatagrams = new List<MSearchResponseDatagram>();
         }
 
         public IList<MSearchResponseDatagram> Discover(string searchTarget, int responseDelay)
@@ -30,12 +31,25 @@ namespace NProtocol.UPnP.Ssdp
             // Wait for responses
             System.Threading.Thread.Sleep(((responseDelay + 1) * 1000));
 
-            return this.mSearchResponseDatagrams;
+            // A copy, so responses arriving later do not change the list the caller holds.
+			lock (this.mSearchResponseDatagrams)
+			{
+				return new List<MSearchResponseDatagram>(this.mSearchResponseDatagrams);
+			}
+		}
+
+		public void Dispose()
+		{
+			this.udpDatagramProvider.Dispose();
 		}
 
 		void udpDatagramProvider_DatagramReceived(object sender, DatagramReceivedEventArgs e)
 		{
-			this.mSearchResponseDatagrams.Add((MSearchResponseDatagram)e.Datagram);
+			IList<MSearchResponseDatagram> responses = this.mSearchResponseDatagrams;
+			lock (responses)
+			{
+				responses.Add((MSearchResponseDatagram)e.Datagram);
+			}
 		}
 
 		private class SsdpDatagramFactory : IDatagramFactory
