@@ -115,7 +115,15 @@ namespace ShoutBox.Service
 				foreach (String sessionId in clientsCopy)
 				{
 					IShoutBoxEndPointControllerCallback clientCallback = this.clients[sessionId];
-					clientCallback.OnShutDown();
+					try
+					{
+						clientCallback.OnShutDown();
+					}
+					catch (Exception ex)
+					{
+						// A client whose channel is already dead is still disconnected below.
+						log.Error(ex.Message, ex);
+					}
 					this.DisconnectClient(sessionId);
 				}
 			}
@@ -131,9 +139,12 @@ namespace ShoutBox.Service
 			{
 				foreach (ISessionMember newSessionMember in e.NewItems)
 				{
-					foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+					lock (this.clients)
 					{
-						callbackChannel.OnSessionMembersAdded(newSessionMember);
+						foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+						{
+							callbackChannel.OnSessionMembersAdded(newSessionMember);
+						}
 					}
 					// Register for property change event. The WCF session member instance
 					// is a proxy and will not receive property change events when on server
@@ -145,17 +156,24 @@ namespace ShoutBox.Service
 			{
 				foreach (ISessionMember oldSessionMember in e.OldItems)
 				{
-					foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+					lock (this.clients)
 					{
-						callbackChannel.OnSessionMembersRemoved(oldSessionMember);
+						foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+						{
+							callbackChannel.OnSessionMembersRemoved(oldSessionMember);
+						}
 					}
+					oldSessionMember.IsSenderChanged -= new EventHandler(this.sessionMember_IsSenderChanged);
 				}
 			}
 			else if (e.Action == NotifyCollectionChangedAction.Reset)
 			{
-				foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+				lock (this.clients)
 				{
-					callbackChannel.OnSessionMembersReset();
+					foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+					{
+						callbackChannel.OnSessionMembersReset();
+					}
 				}
 			}
 		}
@@ -168,9 +186,12 @@ namespace ShoutBox.Service
 			ISessionMember sessionMember = sender as ISessionMember;
 			if (sessionMember != null)
 			{
-				foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+				lock (this.clients)
 				{
-					callbackChannel.OnSessionMemberPropertyChanged("IsSender", sessionMember);
+					foreach (IShoutBoxEndPointControllerCallback callbackChannel in this.clients.Values)
+					{
+						callbackChannel.OnSessionMemberPropertyChanged("IsSender", sessionMember);
+					}
 				}
 			}
 		}

@@ -100,10 +100,11 @@ namespace ShoutBox.Service
 			log.Info("OnPowerEvent: " + powerStatus.ToString());
 			if (powerStatus == PowerBroadcastStatus.Suspend)
 			{
-				// Network services stop on suspend and start again on resume.
+				// Network services stop on suspend and start again on resume. A wake without user
+				// activity brings only ResumeAutomatic, and a second start does nothing.
 				this.shoutBoxEndPoint.StopNetworkServices();
 			}
-			else if (powerStatus == PowerBroadcastStatus.ResumeSuspend)
+			else if (powerStatus == PowerBroadcastStatus.ResumeSuspend || powerStatus == PowerBroadcastStatus.ResumeAutomatic)
 			{
 				this.shoutBoxEndPoint.StartNetworkServices();
 			}
