@@ -323,12 +323,17 @@ namespace ShoutBox.Core
                         {
                             this.sessionMembers.Remove(sessionMember);
                             this.currentShouters.Remove(sessionMember);
+                            sessionMember.IsSenderChanged -= new EventHandler(this.shoutBox_IsSenderChanged);
                         }
 
                         if (this.sessionMembers.Count == 0)
                         {
                             this.statusLine = Strings.NoShoutBoxesFound;
                             this.OnPropertyChanged("StatusLine");
+                        }
+                        else
+                        {
+                            this.ShowShoutersInStatusBar();
                         }
                     }
                     else if (e.Action == NotifyCollectionChangedAction.Reset)
@@ -340,12 +345,12 @@ namespace ShoutBox.Core
                     }
 
                     // ListenerStateHandler has already run on each collection change. This then
-                    // forces Idle at zero members and Waiting at exactly one.
+                    // forces Idle at zero members and Waiting at exactly one that is not sending.
                     if (this.sessionMembers.Count == 0)
                     {
                         this.ShoutBoxListenerState = ListenerState.Idle;
                     }
-                    else if (this.sessionMembers.Count == 1)
+                    else if (this.sessionMembers.Count == 1 && this.currentShouters.Count == 0)
                     {
                         this.ShoutBoxListenerState = ListenerState.Waiting;
                     }
@@ -356,12 +361,13 @@ namespace ShoutBox.Core
         protected void platformAdapter_AudioDataAvailable(object sender, RealTimeDataEventArgs e)
         {
             // Audio is forwarded only while shouting with a target, otherwise it is dropped. This
-            // runs on the raising thread, not the dispatcher.
-            if (this.shoutTarget != null)
+            // runs on the raising thread, not the dispatcher, so the target is read once.
+            ISessionMember target = this.shoutTarget;
+            if (target != null)
             {
                 if (this.isShouting)
                 {
-                    this.ShoutBox.StreamShout(this.ShoutTarget, e.Buffer, e.RealTimeDataFormat);
+                    this.ShoutBox.StreamShout(target, e.Buffer, e.RealTimeDataFormat);
                 }
             }
         }
