@@ -212,6 +212,8 @@ namespace ShoutBox
                     if (shoutBoxEndPointController != null)
                     {
                         shoutBoxEndPointController.Unsubscribe();
+                        // Closing the channel releases its named pipe connection.
+                        ((System.ServiceModel.ICommunicationObject)shoutBoxEndPointController).Close();
                     }
                 }
             }

@@ -201,6 +201,9 @@ namespace ShoutBox
             {
                 if (disposing)
                 {
+                    this.viewModel.PropertyChanged -= wpfViewModel_PropertyChanged;
+                    this.viewModel.SessionMembers.CollectionChanged -= shoutBoxes_CollectionChanged;
+                    this.viewModel.CurrentShouters.CollectionChanged -= CurrentShouters_CollectionChanged;
                     notifyIcon.Dispose();
                 }
             }
