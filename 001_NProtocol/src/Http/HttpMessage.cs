@@ -21,6 +21,8 @@ namespace NProtocol.Http
 		protected int ParseHeaders(string[] headerLines)
 		{
 			int index = 0;
+			// Headers of an earlier decode are dropped, so decoding again does not repeat them.
+			Headers.Clear();
 			// Parse headers
 			foreach (string line in headerLines)
 			{

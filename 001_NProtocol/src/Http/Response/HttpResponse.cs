@@ -60,7 +60,6 @@ namespace NProtocol.Http.Response
             // Every line after the status line, including the empty lines at the end, is passed to
             // ParseHeaders.
             string[] headerLines = contents.Substring(newLineIndex + 2).Split(new string[] { "\r\n" }, StringSplitOptions.None);
-            Headers.Clear();
             ParseHeaders(headerLines);
             return bytes.Length;
         }

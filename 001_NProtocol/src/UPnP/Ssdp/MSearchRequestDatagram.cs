@@ -75,6 +75,10 @@ namespace NProtocol.UPnP.Ssdp
 
             // Find CRLF
             int indexOfCrlf = requestMessageString.IndexOf("\r\n");
+            if (indexOfCrlf < 0)
+            {
+                throw new SsdpException("Invalid request line: " + requestMessageString);
+            }
 
             // Find request line
             String requestLine = requestMessageString.Substring(0, indexOfCrlf);
