@@ -31,7 +31,7 @@ namespace NProtocol.UPnP.Ssdp
             // Wait for responses
             System.Threading.Thread.Sleep(((responseDelay + 1) * 1000));
 
-            // A copy, so responses arriving later do not change the list the caller holds.
+			// A copy, so responses arriving later do not change the list the caller holds.
 			lock (this.mSearchResponseDatagrams)
 			{
 				return new List<MSearchResponseDatagram>(this.mSearchResponseDatagrams);
