@@ -27,41 +27,11 @@ namespace ShoutBox
 
         private ObservableCollection<ISessionMember> sessionMembers = new ObservableCollection<ISessionMember>();
 
-        private EventHandler eventHandler;
-
         private IShoutBoxEndPointController shoutBoxEndPointController;
 
         private bool disposed = false;
 
-        public event EventHandler ShutDownRequestReceived
-        {
-            // Lock-free subscribe: the combine is retried until no other thread has swapped the
-            // delegate in between, so concurrent subscriptions are not lost.
-            add
-            {
-                EventHandler comparand;
-                EventHandler currentHandler = eventHandler;
-                do
-                {
-                    comparand = currentHandler;
-                    EventHandler newHandler = (EventHandler)System.Delegate.Combine(comparand, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange(ref eventHandler, newHandler, comparand);
-                }
-                while (currentHandler != comparand);
-            }
-            remove
-            {
-                EventHandler comparand;
-                EventHandler currentHandler = eventHandler;
-                do
-                {
-                    comparand = currentHandler;
-                    EventHandler newHandler = (EventHandler)Delegate.Remove(comparand, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange(ref eventHandler, newHandler, comparand);
-                }
-                while (currentHandler != comparand);
-            }
-        }
+        public event EventHandler ShutDownRequestReceived;
 
         public ObservableCollection<ISessionMember> SessionMembers
         {
@@ -167,9 +137,9 @@ namespace ShoutBox
             // point.
             shoutBoxEndPointController = null;
 
-            if (eventHandler != null)
+            if (ShutDownRequestReceived != null)
             {
-                eventHandler(this, EventArgs.Empty);
+                ShutDownRequestReceived(this, EventArgs.Empty);
             }
         }
 

@@ -26,73 +26,15 @@ namespace ShoutBox
         /// </summary>
         private const int BALLOON_TIP_TIMEOUT = 2000;
 
-        private EventHandler eventHandler;
-
-        private EventHandler exitEventHandler;
-
         private ViewModel viewModel;
         private NotifyIcon notifyIcon;
         private MenuItem popupOnReceivedShoutMenuItem;
 
         private bool disposed = false;
 
-        public event EventHandler ToggleVisibility
-        {
-            // Same compare-and-swap subscription loop as in ShoutBoxProxy, so concurrent add and
-            // remove calls do not overwrite each other.
-            add
-            {
-                EventHandler comparand;
-                EventHandler currentHandler = eventHandler;
-                do
-                {
-                    comparand = currentHandler;
-                    EventHandler newHandler = (EventHandler)System.Delegate.Combine(comparand, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange(ref eventHandler, newHandler, comparand);
-                }
-                while (currentHandler != comparand);
-            }
-            remove
-            {
-                EventHandler comparand;
-                EventHandler currentHandler = eventHandler;
-                do
-                {
-                    comparand = currentHandler;
-                    EventHandler newHandler = (EventHandler)Delegate.Remove(comparand, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange(ref eventHandler, newHandler, comparand);
-                }
-                while (currentHandler != comparand);
-            }
-        }
+        public event EventHandler ToggleVisibility;
 
-        public event EventHandler ExitClicked
-        {
-            add
-            {
-                EventHandler comparand;
-                EventHandler currentHandler = exitEventHandler;
-                do
-                {
-                    comparand = currentHandler;
-                    EventHandler newHandler = (EventHandler)System.Delegate.Combine(comparand, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange(ref exitEventHandler, newHandler, comparand);
-                }
-                while (currentHandler != comparand);
-            }
-            remove
-            {
-                EventHandler comparand;
-                EventHandler currentHandler = exitEventHandler;
-                do
-                {
-                    comparand = currentHandler;
-                    EventHandler newHandler = (EventHandler)Delegate.Remove(comparand, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange(ref exitEventHandler, newHandler, comparand);
-                }
-                while (currentHandler != comparand);
-            }
-        }
+        public event EventHandler ExitClicked;
 
         /// <summary>
         /// The check mark on the menu item is the only place this setting is stored. It starts at
@@ -177,7 +119,7 @@ namespace ShoutBox
         {
             // Copying the delegate to a local first means a handler removed on another thread
             // between the null check and the call cannot leave it null.
-            EventHandler handler = this.eventHandler;
+            EventHandler handler = this.ToggleVisibility;
 
             if (handler != null)
             {
@@ -187,7 +129,7 @@ namespace ShoutBox
 
         protected virtual void OnExitClicked()
         {
-            EventHandler handler = this.exitEventHandler;
+            EventHandler handler = this.ExitClicked;
 
             if (handler != null)
             {

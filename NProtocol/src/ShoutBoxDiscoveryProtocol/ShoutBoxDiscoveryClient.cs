@@ -15,34 +15,7 @@ namespace NProtocol.ShoutBoxDiscoveryProtocol
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private ShoutBoxEndPointDetectedEventHandler ShoutBoxEndPointDetectedEvent;
-        public event ShoutBoxEndPointDetectedEventHandler ShoutBoxEndPointDetected
-        {
-            add
-            {
-                ShoutBoxEndPointDetectedEventHandler handler = ShoutBoxEndPointDetectedEvent;
-                ShoutBoxEndPointDetectedEventHandler newhandler;
-                do
-                {
-                    newhandler = handler;
-                    ShoutBoxEndPointDetectedEventHandler newvalue = (ShoutBoxEndPointDetectedEventHandler)Delegate.Combine(newhandler, value);
-                    handler = Interlocked.CompareExchange(ref ShoutBoxEndPointDetectedEvent, newvalue, newhandler);
-                }
-                while (handler != newhandler);
-            }
-            remove
-            {
-                ShoutBoxEndPointDetectedEventHandler handler = ShoutBoxEndPointDetectedEvent;
-                ShoutBoxEndPointDetectedEventHandler newhandler;
-                do
-                {
-                    newhandler = handler;
-                    ShoutBoxEndPointDetectedEventHandler newvalue = (ShoutBoxEndPointDetectedEventHandler)Delegate.Remove(newhandler, value);
-                    handler = Interlocked.CompareExchange(ref ShoutBoxEndPointDetectedEvent, newvalue, newhandler);
-                }
-                while (handler != newhandler);
-            }
-        }
+        public event ShoutBoxEndPointDetectedEventHandler ShoutBoxEndPointDetected;
 
         private IPAddress shoutbox_multicast_group;
         private int shoutbox_multicast_port;
@@ -79,10 +52,10 @@ namespace NProtocol.ShoutBoxDiscoveryProtocol
 
         protected virtual void OnShoutBoxEndPointDetected(ShoutBoxEndPointInfoEventArgs e)
         {
-            if (ShoutBoxEndPointDetectedEvent != null)
+            if (ShoutBoxEndPointDetected != null)
             {
                 // Invokes the delegates.
-                ShoutBoxEndPointDetectedEvent(this, e);
+                ShoutBoxEndPointDetected(this, e);
             }
         }
         

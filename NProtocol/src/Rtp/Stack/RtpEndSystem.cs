@@ -22,63 +22,9 @@ namespace NProtocol.Rtp.Stack
         private const int RTCP_TIMER_INTERVAL = 5000;
         private const int RTP_MAX_PAYLOAD_SIZE = 1400;
 
-        private RealTimeDataReceivedEventHandler RealTimeDataReceivedEvent;
-        public event RealTimeDataReceivedEventHandler RealTimeDataReceived
-        {
-            add
-            {
-                RealTimeDataReceivedEventHandler handler = RealTimeDataReceivedEvent;
-                RealTimeDataReceivedEventHandler newhandler;
-                do
-                {
-                    newhandler = handler;
-                    RealTimeDataReceivedEventHandler newvalue = (RealTimeDataReceivedEventHandler)Delegate.Combine(newhandler, value);
-                    handler = Interlocked.CompareExchange(ref RealTimeDataReceivedEvent, newvalue, newhandler);
-                }
-                while (handler != newhandler);
-            }
-            remove
-            {
-                RealTimeDataReceivedEventHandler handler = RealTimeDataReceivedEvent;
-                RealTimeDataReceivedEventHandler newhandler;
-                do
-                {
-                    newhandler = handler;
-                    RealTimeDataReceivedEventHandler newvalue = (RealTimeDataReceivedEventHandler)Delegate.Remove(newhandler, value);
-                    handler = Interlocked.CompareExchange(ref RealTimeDataReceivedEvent, newvalue, newhandler);
-                }
-                while (handler != newhandler);
-            }
-        }
+        public event RealTimeDataReceivedEventHandler RealTimeDataReceived;
 
-        private ApplicationDefinedPacketReceivedEventHandler ApplicationDefinedPacketReceivedEvent;
-        public event ApplicationDefinedPacketReceivedEventHandler ApplicationDefinedPacketReceived
-        {
-            add
-            {
-                ApplicationDefinedPacketReceivedEventHandler handler = ApplicationDefinedPacketReceivedEvent;
-                ApplicationDefinedPacketReceivedEventHandler newhandler;
-                do
-                {
-                    newhandler = handler;
-                    ApplicationDefinedPacketReceivedEventHandler newvalue = (ApplicationDefinedPacketReceivedEventHandler)Delegate.Combine(newhandler, value);
-                    handler = Interlocked.CompareExchange(ref ApplicationDefinedPacketReceivedEvent, newvalue, newhandler);
-                }
-                while (handler != newhandler);
-            }
-            remove
-            {
-                ApplicationDefinedPacketReceivedEventHandler handler = ApplicationDefinedPacketReceivedEvent;
-                ApplicationDefinedPacketReceivedEventHandler newhandler;
-                do
-                {
-                    newhandler = handler;
-                    ApplicationDefinedPacketReceivedEventHandler newvalue = (ApplicationDefinedPacketReceivedEventHandler)Delegate.Remove(newhandler, value);
-                    handler = Interlocked.CompareExchange(ref ApplicationDefinedPacketReceivedEvent, newvalue, newhandler);
-                }
-                while (handler != newhandler);
-            }
-        }
+        public event ApplicationDefinedPacketReceivedEventHandler ApplicationDefinedPacketReceived;
 
         private string name;
         private RtpDatagramProvider rtpDatagramProvider;
@@ -301,17 +247,17 @@ namespace NProtocol.Rtp.Stack
 
         protected virtual void OnRealTimeDataReceived(RealTimeDataEventArgs e)
         {
-            if (RealTimeDataReceivedEvent != null)
+            if (RealTimeDataReceived != null)
             {
-                RealTimeDataReceivedEvent(this, e);
+                RealTimeDataReceived(this, e);
             }
         }
 
         protected virtual void OnApplicationDefinedRtcpPacketReceived(RtpApplicationDefinedEventArgs e)
         {
-            if (ApplicationDefinedPacketReceivedEvent != null)
+            if (ApplicationDefinedPacketReceived != null)
             {
-                ApplicationDefinedPacketReceivedEvent(this, e);
+                ApplicationDefinedPacketReceived(this, e);
             }
         }
 

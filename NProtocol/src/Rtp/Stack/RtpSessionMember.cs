@@ -15,8 +15,8 @@ namespace NProtocol.Rtp.Stack
         /// Marked non-serialized so that serializing a member does not try to serialize its
         /// subscribers.
         /// </summary>
-        [NonSerialized]
-        EventHandler isSenderChanged;
+        [field: NonSerialized]
+        public event EventHandler IsSenderChanged;
 
         IPEndPoint payloadEndPoint;
         uint ssrc;
@@ -29,40 +29,6 @@ namespace NProtocol.Rtp.Stack
         Guid id;
         bool isSender;
         object tag;
-
-        /// <summary>
-        /// Subscribers are added and removed with a compare-and-swap loop, so concurrent
-        /// subscriptions never lose a handler without needing a lock.
-        /// </summary>
-        public event EventHandler IsSenderChanged
-        {
-            add
-            {
-                EventHandler handler = isSenderChanged;
-                EventHandler b;
-                do
-                {
-                    b = handler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(b, value);
-                    // If another thread replaced the delegate in between, the returned value
-                    // differs from b and the loop retries with the newer list.
-                    handler = System.Threading.Interlocked.CompareExchange(ref isSenderChanged, value2, b);
-                }
-                while (handler != b);
-            }
-            remove
-            {
-                EventHandler handler = isSenderChanged;
-                EventHandler b;
-                do
-                {
-                    b = handler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(b, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref isSenderChanged, value2, b);
-                }
-                while (handler != b);
-            }
-        }
 
         public RtpSessionMember(IPAddress ipAddress, int port)
             : base(ipAddress, port)
@@ -169,7 +135,7 @@ namespace NProtocol.Rtp.Stack
         /// </summary>
         protected virtual void OnIsSenderChanged()
         {
-            EventHandler handler = isSenderChanged;
+            EventHandler handler = IsSenderChanged;
             if (handler != null)
                 handler(this, EventArgs.Empty);
         }
