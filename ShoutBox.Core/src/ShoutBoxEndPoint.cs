@@ -250,7 +250,7 @@ namespace ShoutBox.Core
                 packet.SsrcCsrc = this.rtpEndSystem.Ssrc;
                 // "SBox" is the application-defined RTCP name that the receive handler filters on.
                 // Both sides must use the same four characters.
-                packet.Name = "SBox";
+                packet.Name = ShoutBoxControlMessageFactory.APPLICATION_DEFINED_RTCP_PACKET_NAME;
                 packet.Data = startOfShoutMessage.Encode();
 
                 // Send the packet to a session member.
@@ -285,7 +285,7 @@ namespace ShoutBox.Core
                 ShoutBoxControlMessage endOfShoutMessage = new EndOfShoutMessage();
                 ApplicationDefinedRtcpPacket packet = new ApplicationDefinedRtcpPacket();
                 packet.SsrcCsrc = this.rtpEndSystem.Ssrc;
-                packet.Name = "SBox";
+                packet.Name = ShoutBoxControlMessageFactory.APPLICATION_DEFINED_RTCP_PACKET_NAME;
                 packet.Data = endOfShoutMessage.Encode();
 
                 // Send the packet to a session member.
@@ -327,7 +327,7 @@ namespace ShoutBox.Core
                     // 65535 is full volume.
                     volumeMessage.Volume = volume;
                     ApplicationDefinedRtcpPacket packet = new ApplicationDefinedRtcpPacket();
-                    packet.Name = "SBox";
+                    packet.Name = ShoutBoxControlMessageFactory.APPLICATION_DEFINED_RTCP_PACKET_NAME;
                     packet.Data = volumeMessage.Encode();
 
                     // Send the packet to a session member.
@@ -546,7 +546,7 @@ namespace ShoutBox.Core
             ShoutBoxEndPoint.log.Debug("ApplicationDefinedPacketReceived: " + e.Packet);
 
             // Application-defined packets with any other name are ignored.
-            if (e.Packet.Name.Equals("SBox"))
+            if (e.Packet.Name.Equals(ShoutBoxControlMessageFactory.APPLICATION_DEFINED_RTCP_PACKET_NAME))
             {
                 try
                 {

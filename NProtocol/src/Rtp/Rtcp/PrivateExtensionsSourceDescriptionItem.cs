@@ -65,7 +65,7 @@ namespace NProtocol.Rtp.Rtcp
             }
 
             byte[] itemBytes = new byte[stringByteArray.Length + prefixBytes.Length + 3];
-            itemBytes[0] = 0x8;
+            itemBytes[0] = (byte)SdesItemType.Priv;
             itemBytes[1] = (byte)(stringByteArray.Length + prefixBytes.Length + 1);
             itemBytes[2] = (byte)prefixBytes.Length;
 

@@ -155,19 +155,19 @@ namespace NProtocol.Rtp.Rtcp
             // Packet type field
             switch (data[startIndex + 1])
             {
-                case 200:
+                case (int)RtcpPacketType.SenderReportPacket:
                     this.packetType = RtcpPacketType.SenderReportPacket;
                     break;
-                case 201:
+                case (int)RtcpPacketType.ReceiverReportPacket:
                     this.packetType = RtcpPacketType.ReceiverReportPacket;
                     break;
-                case 202:
+                case (int)RtcpPacketType.SourceDescriptionPacket:
                     this.packetType = RtcpPacketType.SourceDescriptionPacket;
                     break;
-                case 203:
+                case (int)RtcpPacketType.ByePacket:
                     this.packetType = RtcpPacketType.ByePacket;
                     break;
-                case 204:
+                case (int)RtcpPacketType.ApplicationDefinedPacket:
                     this.packetType = RtcpPacketType.ApplicationDefinedPacket;
                     break;
 

@@ -46,25 +46,25 @@ namespace NProtocol.Rtp.Rtcp
 			}
 			// Only codes 1 to 7 are accepted; any other code, including 0, throws.
 			switch (bytes[startIndex]) {
-				case 1:
+				case (int)SdesItemType.CName:
 					this.itemType = SdesItemType.CName;
 					break;
-				case 2:
+				case (int)SdesItemType.Name:
 					this.itemType = SdesItemType.Name;
 					break;
-				case 3:
+				case (int)SdesItemType.Email:
 					this.itemType = SdesItemType.Email;
 					break;
-				case 4:
+				case (int)SdesItemType.Phone:
 					this.itemType = SdesItemType.Phone;
 					break;
-				case 5:
+				case (int)SdesItemType.Loc:
 					this.itemType = SdesItemType.Loc;
 					break;
-				case 6:
+				case (int)SdesItemType.Tool:
 					this.itemType = SdesItemType.Tool;
 					break;
-				case 7:
+				case (int)SdesItemType.Note:
 					this.itemType = SdesItemType.Note;
 					break;
 				default:

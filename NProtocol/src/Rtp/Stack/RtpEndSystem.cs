@@ -129,11 +129,11 @@ namespace NProtocol.Rtp.Stack
                     RtpPacket rtpDatagram = new RtpPacket();
                     if (realTimeDataFormat == RealTimeDataFormat.Audio_Pcm_ALaw)
                     {
-                        rtpDatagram.Header.PayloadType = 8;
+                        rtpDatagram.Header.PayloadType = (int)RtpPayloadType.Pcma;
                     }
                     else if (realTimeDataFormat == RealTimeDataFormat.Audio_Pcm_MuLaw)
                     {
-                        rtpDatagram.Header.PayloadType = 0;
+                        rtpDatagram.Header.PayloadType = (int)RtpPayloadType.Pcmu;
                     }
                     else
                     {
@@ -403,11 +403,11 @@ namespace NProtocol.Rtp.Stack
                 }
             }
 
-            if (rtpDatagram.Header.PayloadType == 8)
+            if (rtpDatagram.Header.PayloadType == (int)RtpPayloadType.Pcma)
             {
                 OnRealTimeDataReceived(new RealTimeDataEventArgs((rtpDatagram.Payload), RealTimeDataFormat.Audio_Pcm_ALaw, packetSender));
             }
-            else if (rtpDatagram.Header.PayloadType == 0)
+            else if (rtpDatagram.Header.PayloadType == (int)RtpPayloadType.Pcmu)
             {
                 OnRealTimeDataReceived(new RealTimeDataEventArgs((rtpDatagram.Payload), RealTimeDataFormat.Audio_Pcm_MuLaw, packetSender));
             }
