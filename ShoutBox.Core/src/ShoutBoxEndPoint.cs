@@ -451,7 +451,7 @@ namespace ShoutBox.Core
             // Check if already invited...
             foreach (RtpSessionMember shoutBoxListener in this.sessionMembers)
             {
-                if (((IPEndPoint)shoutBoxListener).Address.Equals(e.IPAddress))
+                if (shoutBoxListener.Address.Equals(e.IPAddress))
                 {
                     shouldInvite = false;
                     break;

@@ -109,8 +109,8 @@ namespace NProtocol.Codec.G711
             }
 
             int mantissa = (pcm >> (exponent + 3)) & 0x0F;
-            byte encude = (byte)(sign | (exponent << 4) | mantissa);
-            return (byte)~encude;
+            byte mulaw = (byte)(sign | (exponent << 4) | mantissa);
+            return (byte)~mulaw;
         }
     }
 }

@@ -82,7 +82,7 @@ namespace NProtocol.Rtp.Rtcp
 			uint seconds = ByteConverter.ToUInt32(bytes, startIndex + 8);
 			uint fractionSeconds = ByteConverter.ToUInt32(bytes, startIndex + 12);
 			// The fraction is scaled by uint.MaxValue, so 0x80000000 gives about 0.5 seconds.
-			double sec = (ulong)seconds + (fractionSeconds / (double)uint.MaxValue);
+			double sec = seconds + (fractionSeconds / (double)uint.MaxValue);
 			// NTP time counts from 1900-01-01.
 			this.ntpTimestamp = new DateTime(1900, 1, 1, 0, 0, 0) + TimeSpan.FromSeconds(sec);
 			this.rtpTimestamp = ByteConverter.ToUInt32(bytes, startIndex + 16);

@@ -78,7 +78,7 @@ namespace NProtocol.Rtp.Rtcp
 
 			UTF8Encoding encoding = new UTF8Encoding();
 			// Returns a size, not an end index: 3 bytes of text give 5.
-			this.text = encoding.GetString(bytes, startIndex + 2, (int)bytes[startIndex + 1]);
+			this.text = encoding.GetString(bytes, startIndex + 2, bytes[startIndex + 1]);
 
 			//offset
 			return bytes[startIndex + 1] + 2;
